@@ -1,0 +1,16 @@
+create table Equip(equip_no int primary key, equip_nm varchar(64), equip_detail varchar(255));
+create table ycp(equip_no int, yc_no int, yc_nm varchar(64), unit varchar(16), main_instruction varchar(32), minor_instruction varchar(32));
+create table yxp(equip_no int, yx_no int, yx_nm varchar(64), evt_01 varchar(64), evt_10 varchar(64), main_instruction varchar(32), minor_instruction varchar(32));
+create table SetParm(equip_no int, set_no int, set_nm varchar(64), main_instruction varchar(32), minor_instruction varchar(32), value varchar(64));
+create table AlarmProc(Proc_Code int, Proc_Module varchar(64), Proc_name varchar(64));
+create table GWAddinModule(ID int, Name varchar(64), ClassName varchar(128), HelpPath varchar(255), MultiScreens int, WebPage char(1));
+create table GWEquipPages(ID int, Name varchar(64), Pages varchar(255), MultiScreens int, WebPage char(1));
+create table GWSnapshotConfig(ID int, SnapshotName varchar(64), SnapshotLevelMin int, SnapshotLevelMax int, MaxCount int, IsShow int, IconRes varchar(255));
+create table GWUser(UserName varchar(32) primary key, UserPWD varchar(32), AddinModules varchar(255), EquipPages varchar(255));
+create table GWProcTimeTBL(TableID int, Proc_Code int, Time varchar(32), Comment varchar(255));
+create table GWScene(ID int, SceneName varchar(64), equip_no int, set_no int);
+create table VideoConfig(ID int, Name varchar(64), Url varchar(255));
+create table GW_MJ_Member(MemberID int, Name varchar(64), Photo blob);
+create table GW_MJ_Card(CardNo varchar(32), MemberID int);
+create table GW_MJ_CardDoor(CardNo varchar(32), DoorID int);
+create table GW_MJ_Holiday(ID int, Name varchar(64), HolidayDate varchar(32));
