@@ -824,7 +824,7 @@ namespace AlarmCenterWeb
             try
             {
                 string appRoot = Context.Server.MapPath("./");
-                File.WriteAllText(appRoot + @"res\SetUp.js", dataJSON, Encoding.UTF8);//保存setup.js文件
+                File.WriteAllText(Path.Combine(appRoot, "res", "SetUp.js"), dataJSON, Encoding.UTF8);//保存setup.js文件
                 return "";
             }
             catch (Exception)

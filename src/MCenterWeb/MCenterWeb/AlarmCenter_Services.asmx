@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AlarmCenter_Services.asmx.cs" Class="AlarmCenterWeb.AlarmCenter_Services" %>
