@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using AlarmCenterWcfServiceLibrary;
 using QRCoder;
+using static AlarmCenter.DataCenter.DataBaseProxy;
 
 namespace AlarmCenterWcfServiceLibrary
 {
@@ -32,11 +33,6 @@ namespace AlarmCenter.DataCenter
             db.ExecuteSQL("create table if not exists RealTimeEvent(Level int, Time varchar(50), Event varchar(255), ProcAdvice varchar(255), Confirmed int, ProcMsg varchar(255), ProcUser varchar(50));"
                 + "create table if not exists RealTimeValue(equip_no varchar(50), main_instruction varchar(50), minor_instruction varchar(50), value varchar(255), primary key(equip_no, main_instruction, minor_instruction));"
                 + "create table if not exists SentMsg(Tel varchar(50), Msg varchar(255));");
-        }
-
-        private static string Q(object value)
-        {
-            return DataBaseProxy.Quote(value);
         }
 
         public string GetName2SF()
@@ -71,7 +67,7 @@ namespace AlarmCenter.DataCenter
         /// </summary>
         public bool QRScan4Equip(string userName, string data)
         {
-            return db.GetDataTableFromSQL("select * from GWUser where UserName=" + Q(userName)).Rows.Count > 0;
+            return db.GetDataTableFromSQL("select * from GWUser where UserName=" + Quote(userName)).Rows.Count > 0;
         }
 
         public byte[] CreateQrCode4Owner(string userName)
@@ -87,30 +83,30 @@ namespace AlarmCenter.DataCenter
 
         public bool ConfirmEvent(string evt, string time, string procMsg, string userName)
         {
-            return db.ExecuteSQL("update RealTimeEvent set Confirmed=1, ProcMsg=" + Q(procMsg) + ", ProcUser=" + Q(userName)
-                + " where Event=" + Q(evt) + " and Time=" + Q(time)) > 0;
+            return db.ExecuteSQL("update RealTimeEvent set Confirmed=1, ProcMsg=" + Quote(procMsg) + ", ProcUser=" + Quote(userName)
+                + " where Event=" + Quote(evt) + " and Time=" + Quote(time)) > 0;
         }
 
         public void SendMsg(string tel, string msg)
         {
-            db.ExecuteSQL("insert into SentMsg values(" + Q(tel) + "," + Q(msg) + ")");
+            db.ExecuteSQL("insert into SentMsg values(" + Quote(tel) + "," + Quote(msg) + ")");
         }
 
         public void SetParm(string equipNo, string main, string minor, string value, string userName)
         {
-            db.ExecuteSQL("insert or replace into RealTimeValue values(" + Q(equipNo) + "," + Q(main) + "," + Q(minor) + "," + Q(value) + ")");
+            db.ExecuteSQL("insert or replace into RealTimeValue values(" + Quote(equipNo) + "," + Quote(main) + "," + Quote(minor) + "," + Quote(value) + ")");
         }
 
         public string GetValue(string equipNo, string main, string minor)
         {
-            DataTable dt = db.GetDataTableFromSQL("select value from RealTimeValue where equip_no=" + Q(equipNo)
-                + " and main_instruction=" + Q(main) + " and minor_instruction=" + Q(minor));
+            DataTable dt = db.GetDataTableFromSQL("select value from RealTimeValue where equip_no=" + Quote(equipNo)
+                + " and main_instruction=" + Quote(main) + " and minor_instruction=" + Quote(minor));
             return dt.Rows.Count > 0 ? dt.Rows[0][0].ToString() : "";
         }
 
         public void ResetEquip(string equipNo)
         {
-            db.ExecuteSQL("delete from RealTimeValue where equip_no=" + Q(equipNo));
+            db.ExecuteSQL("delete from RealTimeValue where equip_no=" + Quote(equipNo));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -32,7 +33,7 @@ public class ServiceTests
 
     private string Column(string sql)
     {
-        return string.Join(",", service.GetDataTableFromSQLSer(sql).Rows.Cast<System.Data.DataRow>().Select(row => row[0]));
+        return string.Join(",", service.GetDataTableFromSQLSer(sql).Rows.Cast<DataRow>().Select(row => row[0]));
     }
 
     private void Plant()
@@ -125,7 +126,7 @@ public class ServiceTests
     {
         Exec("insert into RealTimeEvent values(1,'10:00','Door open','','0','','')", "insert into RealTimeEvent values(2,'10:01','Smoke','','0','','')",
             "insert into RealTimeEvent values(3,'10:02','Fire','','0','','')");
-        Assert.Equal("Door open,Smoke", string.Join(",", service.SysEvt("1,2").ToDataTable().Rows.Cast<System.Data.DataRow>().Select(row => row["Event"])));
+        Assert.Equal("Door open,Smoke", string.Join(",", service.SysEvt("1,2").ToDataTable().Rows.Cast<DataRow>().Select(row => row["Event"])));
         Assert.Equal("2,1,0", service.SysEvtCount("1,2;3;"));
     }
 
