@@ -88,9 +88,10 @@ namespace AlarmCenter.DataCenter
         public int ExecuteSQL(string sql)
         {
             using (SqliteConnection conn = new SqliteConnection(connection))
+            using (SqliteCommand command = new SqliteCommand(sql, conn))
             {
                 conn.Open();
-                return new SqliteCommand(sql, conn).ExecuteNonQuery();
+                return command.ExecuteNonQuery();
             }
         }
     }
