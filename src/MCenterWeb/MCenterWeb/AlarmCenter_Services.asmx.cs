@@ -785,10 +785,10 @@ namespace AlarmCenterWeb
             try
             {
                 ClassLib.EnsureRunProxy("", userName);
-                DataTable dt = ClassLib.GetDataTableFromSQL("select count(*) from " + tableName + " where WebPage='xxx'");
+                DataTable dt = ClassLib.GetDataTableFromSQL("select count(*) from " + ClassLib.QuoteName(tableName) + " where WebPage='xxx'");
                 if (dt == null)
                 {
-                    ClassLib.ExecuteSQL("alter table " + tableName + " add WebPage char(1)");
+                    ClassLib.ExecuteSQL("alter table " + ClassLib.QuoteName(tableName) + " add WebPage char(1)");
                 }
                 string[] sql = updateStr.Split('|');
                 int int_count = 0;
@@ -803,7 +803,7 @@ namespace AlarmCenterWeb
                 }
                 for (int i = 0; i < sql.Length; i++)
                 {
-                    int int_res = ClassLib.ExecuteSQL("insert into " + tableName + "(ID,Name," + column + ",MultiScreens,WebPage) values(" + sql[i] + ")");
+                    int int_res = ClassLib.ExecuteSQL("insert into " + ClassLib.QuoteName(tableName) + "(ID,Name," + column + ",MultiScreens,WebPage) values(" + sql[i] + ")");
                     int_count += int_res;
                 }
                 return int_count;

@@ -55,6 +55,14 @@ namespace AlarmCenterWeb
             return "'" + value.ToString().Replace("'", "''") + "'";
         }
 
+        /// <summary>
+        /// 表名、列名加方括号
+        /// </summary>
+        internal static string QuoteName(string name)
+        {
+            return "[" + name.Replace("]", "]]") + "]";
+        }
+
         public static string LoginC(string name, string pwd)
         {
             DataTable dt = GetDataTableFromSQL("select * from GWUser where UserName=" + Quote(name) + " and UserPWD=" + Quote(pwd));
@@ -121,13 +129,13 @@ namespace AlarmCenterWeb
         public static string SelectEqpYcpYxpConfToJson(string tableName, string counts, string pages, string equipNo)
         {
             int count = int.Parse(counts);
-            return GetDataTableFromSQL("select * from " + tableName + " where equip_no=" + Quote(equipNo) + " order by " + NumberColumn(tableName)
+            return GetDataTableFromSQL("select * from " + QuoteName(tableName) + " where equip_no=" + Quote(equipNo) + " order by " + NumberColumn(tableName)
                 + " limit " + count + " offset " + (int.Parse(pages) - 1) * count).ToJson();
         }
 
         public static string SelectEqpYcpYxpConfToCount(string tableName, string equipNo, string counts)
         {
-            int rows = Convert.ToInt32(GetDataTableFromSQL("select count(*) from " + tableName + " where equip_no=" + Quote(equipNo)).Rows[0][0]);
+            int rows = Convert.ToInt32(GetDataTableFromSQL("select count(*) from " + QuoteName(tableName) + " where equip_no=" + Quote(equipNo)).Rows[0][0]);
             int count = int.Parse(counts);
             return ((rows + count - 1) / count).ToString();
         }
@@ -142,7 +150,7 @@ namespace AlarmCenterWeb
         /// </summary>
         public static string CreateYcpYxpSetToJson(string equipNo, string tableName)
         {
-            DataTable dt = GetDataTableFromSQL("select * from " + tableName + " where equip_no=" + Quote(equipNo) + " order by " + NumberColumn(tableName));
+            DataTable dt = GetDataTableFromSQL("select * from " + QuoteName(tableName) + " where equip_no=" + Quote(equipNo) + " order by " + NumberColumn(tableName));
             dt.Columns.Add("value");
             foreach (DataRow row in dt.Rows)
             {
@@ -154,7 +162,7 @@ namespace AlarmCenterWeb
         public static string selectycpyxpNum(string nameNumb, string tableName)
         {
             string[] point = nameNumb.Split(',');
-            return PointValue(GetDataTableFromSQL("select * from " + tableName + " where equip_no=" + Quote(point[0])
+            return PointValue(GetDataTableFromSQL("select * from " + QuoteName(tableName) + " where equip_no=" + Quote(point[0])
                 + " and " + NumberColumn(tableName) + "=" + Quote(point[1])).Rows[0]);
         }
 
@@ -167,7 +175,7 @@ namespace AlarmCenterWeb
 
         public static string CreateYcxpSetSysToData(string tableName, string wheres, string selectStr)
         {
-            return GetDataTableFromSQL("select " + selectStr + " from " + tableName + " where " + wheres).ToJson();
+            return GetDataTableFromSQL("select " + selectStr + " from " + QuoteName(tableName) + " where " + wheres).ToJson();
         }
 
         /// <summary>
@@ -181,19 +189,19 @@ namespace AlarmCenterWeb
             }
             foreach (DataRow row in dt.Rows)
             {
-                ExecuteSQL("update " + tableName + " set "
-                    + string.Join(",", dt.Columns.Cast<DataColumn>().Where(column => !keys.Contains(column.ColumnName)).Select(column => "[" + column.ColumnName + "]=" + Quote(row[column])))
-                    + " where " + string.Join(" and ", keys.Select(key => "[" + key + "]=" + Quote(row[key]))));
+                ExecuteSQL("update " + QuoteName(tableName) + " set "
+                    + string.Join(",", dt.Columns.Cast<DataColumn>().Where(column => !keys.Contains(column.ColumnName)).Select(column => QuoteName(column.ColumnName) + "=" + Quote(row[column])))
+                    + " where " + string.Join(" and ", keys.Select(key => QuoteName(key) + "=" + Quote(row[key]))));
             }
             return "true";
         }
 
         private static string InsertRows(DataTable dt, string tableName)
         {
-            string columns = string.Join(",", dt.Columns.Cast<DataColumn>().Select(column => "[" + column.ColumnName + "]"));
+            string columns = string.Join(",", dt.Columns.Cast<DataColumn>().Select(column => QuoteName(column.ColumnName)));
             foreach (DataRow row in dt.Rows)
             {
-                ExecuteSQL("insert into " + tableName + "(" + columns + ") values(" + string.Join(",", row.ItemArray.Select(Quote)) + ")");
+                ExecuteSQL("insert into " + QuoteName(tableName) + "(" + columns + ") values(" + string.Join(",", row.ItemArray.Select(Quote)) + ")");
             }
             return "true";
         }
@@ -205,7 +213,7 @@ namespace AlarmCenterWeb
         {
             foreach (DataRow row in dt.Rows)
             {
-                ExecuteSQL("delete from " + tableName + " where [" + dt.Columns[0].ColumnName + "]=" + Quote(row[0]));
+                ExecuteSQL("delete from " + QuoteName(tableName) + " where " + QuoteName(dt.Columns[0].ColumnName) + "=" + Quote(row[0]));
             }
             return "true";
         }
@@ -235,7 +243,7 @@ namespace AlarmCenterWeb
 
         public static string GainAlarmTabs(string tableName)
         {
-            return GetDataTableFromSQL("select * from " + tableName).ToJson();
+            return GetDataTableFromSQL("select * from " + QuoteName(tableName)).ToJson();
         }
 
         public static string[] TableToJsonAll(string tableNames)
@@ -245,8 +253,9 @@ namespace AlarmCenterWeb
 
         public static string ResetAlarmTabs(string data, string tableName)
         {
-            ExecuteSQL("delete from " + tableName);
-            return InsertRows(data.ToDataTable(), tableName);
+            DataTable dt = data.ToDataTable();
+            ExecuteSQL("delete from " + QuoteName(tableName));
+            return InsertRows(dt, tableName);
         }
 
         /// <summary>
@@ -327,13 +336,13 @@ namespace AlarmCenterWeb
 
         public static string SQLDeleteData(string tableName, string requirement)
         {
-            ExecuteSQL("delete from " + tableName + " where " + requirement);
+            ExecuteSQL("delete from " + QuoteName(tableName) + " where " + requirement);
             return "true";
         }
 
         public static string SQLAddData(string tableName, string requirement)
         {
-            ExecuteSQL("insert into " + tableName + " values(" + requirement + ")");
+            ExecuteSQL("insert into " + QuoteName(tableName) + " values(" + requirement + ")");
             return "true";
         }
 
