@@ -149,6 +149,8 @@ public class ServiceTests
         Assert.Equal(new[] { "[{\"equip_no\":\"1\",\"equip_nm\":\"Chiller\",\"equip_detail\":\"\"}]", service.GainAlarmTab("GWSnapshotConfig") },
             service.TableToJsonAlls("Equip,GWSnapshotConfig"));
         Assert.Equal("true", service.ResetAlarmTab("[{\"ID\":1,\"SnapshotName\":\"Alarm\",\"SnapshotLevelMin\":1,\"SnapshotLevelMax\":3,\"MaxCount\":100,\"IsShow\":1,\"IconRes\":\"\"}]", "GWSnapshotConfig"));
+        // cut-off rows fail and leave the table as it was
+        Assert.Equal("false", service.ResetAlarmTab("[{\"ID\":2,\"SnapshotName\":\"Fault\"", "GWSnapshotConfig"));
         Assert.Equal("[{\"ID\":\"1\",\"SnapshotName\":\"Alarm\",\"SnapshotLevelMin\":\"1\",\"SnapshotLevelMax\":\"3\",\"MaxCount\":\"100\",\"IsShow\":\"1\",\"IconRes\":\"\"}]",
             service.GainAlarmTab("GWSnapshotConfig"));
     }
@@ -200,6 +202,10 @@ public class ServiceTests
         Assert.Equal("Temp,Flow,Level,Speed", Column("select yc_nm from ycp order by equip_no, yc_no"));
         Assert.Equal("true", service.UpdateToStrF("[{\"equip_no\":2,\"equip_nm\":\"Fan\"}]", "Equip"));
         Assert.Equal("Chiller,Fan", Column("select equip_nm from Equip order by equip_no"));
+        // a row's value is kept as sent, whatever the first row's type
+        Exec("insert into SetParm values(1,2,'Limit','W','2','30')");
+        Assert.Equal("true", service.UpdateSystemSetParm("[{\"equip_no\":1,\"set_no\":1,\"value\":21},{\"equip_no\":1,\"set_no\":2,\"value\":30.5}]", "SetParm"));
+        Assert.Equal("21,30.5", Column("select value from SetParm order by set_no"));
     }
 
     [Fact]
@@ -222,6 +228,8 @@ public class ServiceTests
         Assert.Equal("true", service.TimedTaskSer("GWProcTimeTBL", "2", "[{\"TableID\":1}]"));
         Assert.Equal("[]", service.TimedTaskSer("GWProcTimeTBL", "0", ""));
         Assert.Equal("false", service.TimedTaskSer("GWProcTimeTBL", "9", ""));
+        Assert.Equal("true", service.TimedTaskSer("GWProcTimeTBL", "1", "[{\"TableID\":2,\"Proc_Code\":5,\"Time\":\"08:00\",\"Comment\":null}]"));
+        Assert.Equal("2", Column("select TableID from GWProcTimeTBL"));
     }
 
     [Fact]

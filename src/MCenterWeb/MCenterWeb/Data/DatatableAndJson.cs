@@ -32,7 +32,7 @@ namespace AlarmCenterWeb.Data
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 js.MaxJsonLength = Int32.MaxValue;
                 ArrayList arrayList = js.Deserialize<ArrayList>(json);
-                if (arrayList.Count > 0)
+                if (arrayList?.Count > 0)
                 {
                     foreach (Dictionary<string, object> dictionary in arrayList)
                     {
@@ -44,7 +44,7 @@ namespace AlarmCenterWeb.Data
                         {
                             foreach (string current in dictionary.Keys)
                             {
-                                dataTable.Columns.Add(current, dictionary[current].GetType());
+                                dataTable.Columns.Add(current, typeof(object));
                             }
                         }
                         DataRow dataRow = dataTable.NewRow();
@@ -58,6 +58,7 @@ namespace AlarmCenterWeb.Data
             }
             catch
             {
+                throw;
             }
             return dataTable;
         }
