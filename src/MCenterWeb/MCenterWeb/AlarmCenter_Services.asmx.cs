@@ -41,8 +41,7 @@ namespace AlarmCenterWeb
         {
             try
             {
-                DataTable dt = ClassLib.GetDataTableFromSQL(sql);
-                return dt;
+                return ClassLib.GetDataTableFromSQL(sql);
             }
             catch (Exception)
             {
@@ -57,8 +56,7 @@ namespace AlarmCenterWeb
             try
             {
                 ClassLib.EnsureRunProxy("", "web");
-                int result = ClassLib.ExecuteSQL(sql);
-                return result;
+                return ClassLib.ExecuteSQL(sql);
             }
             catch (Exception)
             {
@@ -104,7 +102,7 @@ namespace AlarmCenterWeb
 
             try
             {
-                return ClassLib.GetRealtimeEvent(typeStr); ;
+                return ClassLib.GetRealtimeEvent(typeStr);
             }
             catch (Exception)
             {
@@ -190,10 +188,9 @@ namespace AlarmCenterWeb
                     return "false";
                 }
                 string sql = "SELECT [equip_nm] FROM [Equip] where equip_no=" + equipNo;
-                DataTable ds = new DataTable();
-                ds = DataCenter.db_proxy.GetDataTableFromSQL(sql);
+                DataTable dt = DataCenter.db_proxy.GetDataTableFromSQL(sql);
 
-                return ds.Rows[0].ItemArray[0].ToString();
+                return dt.Rows[0].ItemArray[0].ToString();
             }
             catch (Exception)
             {
@@ -242,7 +239,6 @@ namespace AlarmCenterWeb
             {
                 result = "0,";
             }
-            dt = null;
             dt = ClassLib.GetDataTableFromSQL("select * from AlarmProc where Proc_Module='GWPhone.dll'");
             if (dt.Rows.Count > 0)
             {
@@ -666,7 +662,6 @@ namespace AlarmCenterWeb
             {
                 ClassLib.EnsureRunProxy("", userName);
                 string[] all_value = audioData.Split(',');
-                string j = string.Empty;
                 byte[] by = new byte[all_value.Length];
                 for (int i = 0; i < by.Length; i++)
                 {
@@ -746,9 +741,7 @@ namespace AlarmCenterWeb
         {
             try
             {
-                bool bre = DataCenter.proxy.QRScan4Equip(userName, data);
-
-                return bre;
+                return DataCenter.proxy.QRScan4Equip(userName, data);
             }
             catch (Exception)
             {
@@ -764,9 +757,7 @@ namespace AlarmCenterWeb
         {
             try
             {
-                byte[] b = DataCenter.proxy.CreateQrCode4Owner(userName);
-                string result = Convert.ToBase64String(b);
-                return result;
+                return Convert.ToBase64String(DataCenter.proxy.CreateQrCode4Owner(userName));
             }
             catch (Exception)
             {
@@ -790,7 +781,7 @@ namespace AlarmCenterWeb
                 {
                     ClassLib.ExecuteSQL("alter table " + ClassLib.QuoteName(tableName) + " add WebPage char(1)");
                 }
-                string[] sql = updateStr.Split('|');
+                string[] values = updateStr.Split('|');
                 int int_count = 0;
                 string column = "";
                 if (tableName == "GWAddinModule")
@@ -801,10 +792,9 @@ namespace AlarmCenterWeb
                 {
                     column = "Pages";
                 }
-                for (int i = 0; i < sql.Length; i++)
+                for (int i = 0; i < values.Length; i++)
                 {
-                    int int_res = ClassLib.ExecuteSQL("insert into " + ClassLib.QuoteName(tableName) + "(ID,Name," + column + ",MultiScreens,WebPage) values(" + sql[i] + ")");
-                    int_count += int_res;
+                    int_count += ClassLib.ExecuteSQL("insert into " + ClassLib.QuoteName(tableName) + "(ID,Name," + column + ",MultiScreens,WebPage) values(" + values[i] + ")");
                 }
                 return int_count;
             }
