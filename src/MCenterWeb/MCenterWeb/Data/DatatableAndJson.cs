@@ -27,38 +27,31 @@ namespace AlarmCenterWeb.Data
         public static DataTable ToDataTable(this string json)
         {
             DataTable dataTable = new DataTable();    //实例化
-            try
+            JavaScriptSerializer js = new JavaScriptSerializer();
+            js.MaxJsonLength = Int32.MaxValue;
+            ArrayList arrayList = js.Deserialize<ArrayList>(json);
+            if (arrayList?.Count > 0)
             {
-                JavaScriptSerializer js = new JavaScriptSerializer();
-                js.MaxJsonLength = Int32.MaxValue;
-                ArrayList arrayList = js.Deserialize<ArrayList>(json);
-                if (arrayList?.Count > 0)
+                foreach (Dictionary<string, object> dictionary in arrayList)
                 {
-                    foreach (Dictionary<string, object> dictionary in arrayList)
+                    if (dictionary.Count == 0)
                     {
-                        if (dictionary.Keys.Count<string>() == 0)
-                        {
-                            return dataTable;
-                        }
-                        if (dataTable.Columns.Count == 0)
-                        {
-                            foreach (string current in dictionary.Keys)
-                            {
-                                dataTable.Columns.Add(current, typeof(object));
-                            }
-                        }
-                        DataRow dataRow = dataTable.NewRow();
-                        foreach (string current in dictionary.Keys)
-                        {
-                            dataRow[current] = dictionary[current];
-                        }
-                        dataTable.Rows.Add(dataRow);
+                        return dataTable;
                     }
+                    if (dataTable.Columns.Count == 0)
+                    {
+                        foreach (string key in dictionary.Keys)
+                        {
+                            dataTable.Columns.Add(key, typeof(object));
+                        }
+                    }
+                    DataRow dataRow = dataTable.NewRow();
+                    foreach (string key in dictionary.Keys)
+                    {
+                        dataRow[key] = dictionary[key];
+                    }
+                    dataTable.Rows.Add(dataRow);
                 }
-            }
-            catch
-            {
-                throw;
             }
             return dataTable;
         }
